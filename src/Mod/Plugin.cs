@@ -60,12 +60,12 @@ namespace ReliableCooking
                 harmony = new Harmony(Id); harmony.PatchAll();
                 Logger.LogInfo("Reliable Cooking " + Version + " loaded. Food slots are expandable; Frost Foundry keeps its native slot and switches. Inspired by modauthor's Cooking Station Tweaks.");
             }
-            catch (Exception exc) { if (harmony != null) harmony.UnpatchSelf(); Logger.LogError(exc); }
+            catch (Exception exc) { if (harmony != null) harmony.UnpatchAll(Id); Logger.LogError(exc); }
         }
 
         void OnDestroy()
         {
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(Id);
             if (Instance == this) Instance = null;
         }
 
