@@ -26,8 +26,9 @@ while ((line = Console.ReadLine()) != null)
         switch (words[0])
         {
             case "build" when words.Length is 2 or 3:
-                var placed = Object.Instantiate(ZNetScene.GetPrefab(words[1]));
-                var station = placed.GetComponent<CookingStation>() ?? throw new FormatException();
+                var prefab = ZNetScene.GetPrefab(words[1]).GetComponent<CookingStation>() ?? throw new FormatException();
+                var placed = Object.Instantiate(prefab.gameObject);
+                var station = placed.GetComponent<CookingStation>();
                 placed.transform.position = new Vector3(100f * stations.Count, 0f, 0f);
                 if (words.Length == 3) placed.GetComponent<ZNetView>().GetZDO().SetOwner(long.Parse(words[2]));
                 stations.Add(station);
