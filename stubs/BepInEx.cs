@@ -15,15 +15,13 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInIncompatibility : Attribute
     {
-        public string IncompatibilityGUID { get; }
-        public BepInIncompatibility(string guid) => IncompatibilityGUID = guid;
+        public BepInIncompatibility(string guid) { }
     }
 
     public static class Paths
@@ -95,12 +93,8 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigDescription
     {
-        public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
-        {
-            Description = description; AcceptableValues = acceptableValues;
-        }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) => AcceptableValues = acceptableValues;
     }
 
     public abstract class AcceptableValueBase
