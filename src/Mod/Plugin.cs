@@ -148,7 +148,7 @@ namespace ReliableCooking
         internal static class InputPatch
         {
             [HarmonyPriority(Priority.Last)]
-            static bool Prefix(CookingStation __instance, Humanoid __0, ItemDrop.ItemData __1, ref bool __result, bool __runOriginal, out ReliableStationSafety.FoodAttempt __state)
+            static bool Prefix(CookingStation __instance, Humanoid __0, ItemDrop.ItemData __1, ref bool __result, bool __runOriginal, out FoodAttempt __state)
             {
                 __state = null;
                 if (!__runOriginal) return false;
@@ -168,7 +168,7 @@ namespace ReliableCooking
                     // Food for a station owned by another peer is validated before the native path sends it.
                     if (Rules.Food(__instance.name) && view != null && view.IsValid() && view.HasOwner() && !view.IsOwner())
                     {
-                        bool sent = ReliableStationSafety.RemoteFoodInput.Begin(
+                        bool sent = RemoteFoodInput.Begin(
                             __instance, player, __1, out __state, out string response);
                         if (response != null) mod.InputMessage(player, response);
                         return sent;
@@ -216,9 +216,9 @@ namespace ReliableCooking
                 return false;
             }
 
-            static Exception Finalizer(Exception __exception, ReliableStationSafety.FoodAttempt __state)
+            static Exception Finalizer(Exception __exception, FoodAttempt __state)
             {
-                ReliableStationSafety.RemoteFoodInput.Finish(__state);
+                RemoteFoodInput.Finish(__state);
                 return __exception;
             }
         }
