@@ -154,7 +154,7 @@ namespace ReliableCooking
                 if (!__runOriginal) return false;
                 var mod = Plugin.Instance;
                 var player = __0 as Player;
-                if (mod == null || !mod.Enabled.Value || player == null || player != Player.m_localPlayer || (!Rules.Food(__instance.name) && !(__instance.name.Replace("(Clone)", "").Trim() == "piece_FrostFoundry")))
+                if (mod == null || !mod.Enabled.Value || player == null || player != Player.m_localPlayer || (!Rules.Food(__instance.name) && __instance.name.Replace("(Clone)", "").Trim() != "piece_FrostFoundry"))
                     return true;
                 __result = false;
                 var view = __instance.GetComponent<ZNetView>();
