@@ -188,8 +188,8 @@ namespace ReliableCooking
                     if (slot < 0 || !inventory.ContainsItem(__1) || __1.m_stack <= 0) return false;
                     var zdo = view.GetZDO(); string key = "slot" + slot;
                     if (zdo.GetString(key, "") != "" || !CanWrite(__instance, view, player)) return false;
-                    var stack = inventory.GetAllItems(); int i = stack.IndexOf(__1), was = __1.m_stack;
-                    __1.m_stack--; if (__1.m_stack == 0) stack.Remove(__1);
+                    var items = inventory.GetAllItems(); int i = items.IndexOf(__1), was = __1.m_stack;
+                    __1.m_stack--; if (__1.m_stack == 0) items.Remove(__1);
                     try
                     {
                         // Restore the deducted item if the station write fails or is rejected.
@@ -202,7 +202,7 @@ namespace ReliableCooking
                         if (zdo.GetString(key, "") == "")
                         {
                             __1.m_stack = was;
-                            if (!stack.Contains(__1)) stack.Insert(Math.Min(i, stack.Count), __1);
+                            if (!items.Contains(__1)) items.Insert(Math.Min(i, items.Count), __1);
                         }
                         InventoryChanged.Invoke(inventory, new object[] { false, false });
                         throw;
